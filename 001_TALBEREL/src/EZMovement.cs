@@ -20,7 +20,7 @@ namespace TALBEREL
     /// Every handler reads talberel at call time, so a new instance applies from the next click, key or
     /// tick.
     /// </summary>
-    public TALBEREL.TALBEREL SetTALBEREL
+    public TALBEREL SetTALBEREL
     {
       get
       {

@@ -1,5 +1,177 @@
+using System;
+using System.Net.Sockets;
+
 namespace TALBEREL
 {
+	/// <summary>
+	/// The connection to the controller, and the part objects that talk to it through SendCommand
+	/// </summary>
+	public class TALBEREL
+	{
+		/// <summary>
+		/// Connect refuses a controller whose firmware version is below this one
+		/// </summary>
+		public const double REQUIRED_FIRMWARE = 1.5;
+
+		/// <summary>
+		/// The command bytes of the controller protocol. Commands on a port add the port number.
+		/// </summary>
+		public enum CommandEnum : byte
+		{
+			ReleaseAllServos = 1,
+			SetLEDStatus = 6,
+			WriteI2C = 7,
+			ReadI2C = 8,
+			TransmitI2C = 9,
+			Type3WriteI2C = 10,
+			SetEncoderMultiple = 11,
+			GetEncoderMultiple = 12,
+			SetPWM = 15,
+			SetBV4113 = 35,
+			SetServoSpeed = 40,
+			GetFirmwareVersion = (byte)'U',
+			SetDigitalHigh = 100,
+			SetDigitalLow = 120,
+			GetDigital = 140,
+			SetServoPosition = 160,
+			GetADC = 180,
+			SendSerial = 190,
+			GetHC_SR04 = 210
+		}
+
+		public string Name = "TALBEREL";
+
+		public readonly Uart Uart;
+		public readonly Servo Servo;
+		public readonly Digital Digital;
+		public readonly I2C I2C;
+		public readonly PWM PWM;
+		public readonly BV4113 BV4113;
+		public readonly ADC ADC;
+		public readonly HC_SR04 HC_SR04;
+		public readonly Movement Movement;
+		public readonly BrookstoneRover BrookstoneRover;
+		public readonly MP3Trigger MP3Trigger;
+		public readonly TCPServer TCPServer;
+
+		private TcpClient tcpClient;
+		private readonly object sendLock = new object();
+
+		public TALBEREL()
+		{
+			Uart = new Uart(this);
+			Servo = new Servo(this);
+			Digital = new Digital(this);
+			I2C = new I2C(this);
+			PWM = new PWM(this);
+			BV4113 = new BV4113(this);
+			ADC = new ADC(this);
+			HC_SR04 = new HC_SR04(this);
+			Movement = new Movement(this);
+			BrookstoneRover = new BrookstoneRover(this);
+			MP3Trigger = new MP3Trigger(this);
+			TCPServer = new TCPServer(this);
+		}
+
+		public bool IsConnected { get { return tcpClient != null; } }
+
+		/// <summary>
+		/// Connects to the controller and asks its firmware version. A controller below REQUIRED_FIRMWARE is refused.
+		/// </summary>
+		public void Connect(string hostname, int port)
+		{
+			Disconnect();
+			try
+			{
+				tcpClient = new TcpClient(hostname, port);
+				tcpClient.ReceiveTimeout = 5000;
+				tcpClient.SendTimeout = 5000;
+			}
+			catch (Exception ex)
+			{
+				Log(false, "Connection to {0}:{1} failed: {2}", hostname, port, ex.Message);
+				Disconnect();
+				return;
+			}
+
+			double firmware = SendCommand(1, CommandEnum.GetFirmwareVersion)[0] / 10.0;
+			if (firmware < REQUIRED_FIRMWARE)
+			{
+				Log(false, "Firmware {0} of {1}:{2} is below the required {3}", firmware, hostname, port, REQUIRED_FIRMWARE);
+				Disconnect();
+				return;
+			}
+			Log(false, "Connected to {0}:{1}, firmware {2}", hostname, port, firmware);
+		}
+
+		public void Disconnect()
+		{
+			lock (sendLock)
+			{
+				if (tcpClient == null)
+					return;
+				tcpClient.Close();
+				tcpClient = null;
+			}
+			Log(false, "Disconnected");
+		}
+
+		/// <summary>
+		/// Sends the command byte and its arguments, and returns the reply of expectedReplyBytes bytes.
+		/// Not connected, or a failed link, gives a zeroed reply.
+		/// </summary>
+		public byte[] SendCommand(byte expectedReplyBytes, CommandEnum command, params byte[] arguments)
+		{
+			byte[] reply = new byte[expectedReplyBytes];
+			lock (sendLock)
+			{
+				if (tcpClient == null)
+				{
+					Log(false, "Not connected, {0} not sent", command);
+					return reply;
+				}
+				try
+				{
+					byte[] packet = new byte[arguments.Length + 1];
+					packet[0] = (byte)command;
+					arguments.CopyTo(packet, 1);
+					NetworkStream stream = tcpClient.GetStream();
+					stream.Write(packet, 0, packet.Length);
+					for (int read = 0; read < reply.Length; )
+					{
+						int n = stream.Read(reply, read, reply.Length - read);
+						if (n <= 0)
+							throw new Exception("Connection closed");
+						read += n;
+					}
+					return reply;
+				}
+				catch (Exception ex)
+				{
+					Log(false, "Command {0} failed: {1}", command, ex.Message);
+					tcpClient.Close();
+					tcpClient = null;
+					return new byte[expectedReplyBytes];
+				}
+			}
+		}
+
+		internal byte[] SendPortCommand(byte expectedReplyBytes, CommandEnum command, int port, params byte[] arguments)
+		{
+			return SendCommand(expectedReplyBytes, (CommandEnum)((int)command + port), arguments);
+		}
+
+		public void SetLEDStatus(bool status)
+		{
+			SendCommand(0, CommandEnum.SetLEDStatus, (byte)(status ? 1 : 0));
+		}
+
+		public void Log(bool isError, string format, params object[] args)
+		{
+			Console.WriteLine("{0:HH:mm:ss.fff} [{1}] {2}{3}", DateTime.Now, Name, isError ? "Error: " : string.Empty, string.Format(format, args));
+		}
+	}//end TALBEREL
+
 
 	/// <summary>
 	/// This class controls an MP3 Trigger board connected to a serial port of the controller
@@ -16,13 +188,13 @@ namespace TALBEREL
 		/// This is read on every send, so changing BaudRate or CommunicationPort takes effect with
 		/// the next command. Until assigned, 38400 is used.
 		/// </summary>
-		public TALBEREL.Uart.BAUD_RATE_ENUM BaudRate = TALBEREL.Uart.BAUD_RATE_ENUM.Baud_38400;
+		public Uart.BAUD_RATE_ENUM BaudRate = Uart.BAUD_RATE_ENUM.Baud_38400;
 
 		/// <summary>
 		/// CONSTRUCTOR - Create an object of type MP3Trigger
 		/// </summary>
 		/// <param name="talberel">An TALBEREL object connected to your robot</param>
-		protected internal MP3Trigger(TALBEREL.TALBEREL talberel)
+		protected internal MP3Trigger(TALBEREL talberel)
 		{
 			// Every command goes through this object's Uart, so it must be non-null before any
 			// send method runs. There is no null check here.

@@ -23,7 +23,7 @@ namespace TALBEREL
         private TcpListener _listener;
         private Thread _thread;
         private bool _running = false;
-        private string _password;
+        private string _password = string.Empty;
 
         private bool _TCHandleCustomEvent = true;
         private TcpClient[] clients = new TcpClient[64];
