@@ -74,9 +74,9 @@ namespace Tests
             server.Start(port, true);
 
             using (var first = Client())
-            using (var second = Client())
             {
                 Assert.True(connections.TryTake(out int firstId, 5000));
+                var second = Client();
                 Assert.True(connections.TryTake(out int secondId, 5000));
                 Send(first, Encoding.ASCII.GetBytes("forwarx\bd\n"));
                 Assert.True(lines.TryTake(out string line, 5000));
@@ -90,6 +90,7 @@ namespace Tests
 
                 server.CloseClientById(secondId);
                 Assert.True(ClosedByServer(second));
+                second.Close();
                 server.DisconnectClients();
                 Assert.True(ClosedByServer(first));
             }

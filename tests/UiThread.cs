@@ -12,16 +12,21 @@ namespace Tests
     public static class UiThread
     {
         private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        private static readonly Thread thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); });
 
         static UiThread()
         {
-            var thread = new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); });
             thread.IsBackground = true;
             thread.Start();
         }
 
         public static void Run(Action action)
         {
+            if (Thread.CurrentThread == thread)
+            {
+                action();
+                return;
+            }
             Exception error = null;
             using (var done = new ManualResetEventSlim())
             {

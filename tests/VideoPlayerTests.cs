@@ -95,7 +95,7 @@ namespace Tests
             {
                 player.PlayFile(file, 2);
                 Next();
-                while (frames < 2)
+                for (int i = 0; frames < 2 && i < 1000; i++)
                     Thread.Sleep(10);
                 player.Pause();
                 Thread.Sleep(100);
@@ -107,6 +107,7 @@ namespace Tests
                 Assert.Equal("last frame", Next());
                 Assert.Equal("completed 6", Next());
 
+                frames = 0;
                 player.PlayFile(file, 2);
                 Next();
                 player.Stop();

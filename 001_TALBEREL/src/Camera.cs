@@ -41,6 +41,8 @@ namespace TALBEREL
         private volatile Bitmap resizedFrame;
         internal volatile UnmanagedImage currentFrameRGB24;
         internal volatile UnmanagedImage currentFrameRGB24_Clone;
+        internal UnmanagedImage NextFrame { get { return currentFrameRGB24; } }
+        internal UnmanagedImage NextFrameColorDetection { get { return currentFrameRGB24_Clone; } set { currentFrameRGB24_Clone = value; } }
         private volatile UnmanagedImage currentFrame;
 
         public CameraDetection.ColorDetection CameraBasicColorDetection;
@@ -829,6 +831,9 @@ namespace TALBEREL
 
             return ObjectLocation.HorizontalLocationEnum.Middle;
         }
+
+        internal ObjectLocation.HorizontalLocationEnum RelativeX(int x) { return GetHorizLocation(x); }
+        internal ObjectLocation.VerticalLocationEnum RelativeY(int y) { return GetVerticalLocation(y); }
 
         internal ObjectLocation.VerticalLocationEnum GetVerticalLocation(int y)
         {

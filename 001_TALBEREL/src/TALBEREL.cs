@@ -53,6 +53,7 @@ namespace TALBEREL
 		public readonly BrookstoneRover BrookstoneRover;
 		public readonly MP3Trigger MP3Trigger;
 		public readonly TCPServer TCPServer;
+		public readonly ARDrone.DroneControl ARDroneControl = new ARDrone.DroneControl();
 
 		private TcpClient tcpClient;
 		private readonly object sendLock = new object();

@@ -31,7 +31,7 @@ namespace TALBEREL.CameraDetection
         /// Rebuilds the blank mask to the current capture size and format, freeing the previous
         /// one, so it must be called again whenever the capture size or format changes.
         /// </summary>
-        internal void Subset()
+        internal void DisposeValues()
         {
             if (gUnManagedImage != null)
                 gUnManagedImage.Dispose();

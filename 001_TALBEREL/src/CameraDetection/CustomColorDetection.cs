@@ -32,7 +32,7 @@ namespace TALBEREL.CameraDetection
         /// Rebuilds a blank image at capture size; the detection method itself filters the frame
         /// directly and never reads it.
         /// </summary>
-        internal void Subset()
+        internal void DisposeValues()
         {
             if (gUnManagedImage != null)
                 gUnManagedImage.Dispose();
