@@ -240,7 +240,13 @@ namespace TALBEREL
         }
 
         /// <summary>
-        /// Connects to the Brokstone Rover at the 192.168.0.60:80
+        /// The address and port of the rover that Connect opens its links to
+        /// </summary>
+        public string Address = "192.168.0.60";
+        public int Port = 80;
+
+        /// <summary>
+        /// Connects to the Brokstone Rover at Address:Port
         /// </summary>
         public void Connect()
         {
@@ -252,7 +258,7 @@ namespace TALBEREL
                 byte[] buffer;
                 List<byte> buffer2 = new List<byte>();
 
-                tcpClient = new System.Net.Sockets.TcpClient("192.168.0.60", 80);
+                tcpClient = new System.Net.Sockets.TcpClient(Address, Port);
                 tcpClient.ReceiveTimeout = 1000;
                 StringBuilder sb = new StringBuilder("GET /begin.xml?rnd=5400 HTTP/1.1");
                 sb.AppendLine();
@@ -277,7 +283,7 @@ namespace TALBEREL
 
                 //Close the connection.
                 tcpClient.Close();
-                tcpClient = new System.Net.Sockets.TcpClient("192.168.0.60", 80);
+                tcpClient = new System.Net.Sockets.TcpClient(Address, Port);
                 tcpClient.ReceiveTimeout = 500;
                 tcpClient.SendTimeout = 500;
 
@@ -336,7 +342,7 @@ namespace TALBEREL
                 }
 
 
-                tcpVideoClient = new System.Net.Sockets.TcpClient("192.168.0.60", 80);
+                tcpVideoClient = new System.Net.Sockets.TcpClient(Address, Port);
                 buffer = GenerateByteArray(27);
                 buffer[3] = 0x56;
                 buffer[15] = 4;
