@@ -169,7 +169,7 @@ namespace TALBEREL
 
 		public void Log(bool isError, string format, params object[] args)
 		{
-			Console.WriteLine("{0:HH:mm:ss.fff} [{1}] {2}{3}", DateTime.Now, Name, isError ? "Error: " : string.Empty, string.Format(format, args));
+			Console.WriteLine("{0:HH:mm:ss.fff} [{1}] {2}", DateTime.Now, Name, string.Format(format, args));
 		}
 	}//end TALBEREL
 
