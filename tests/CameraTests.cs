@@ -36,6 +36,7 @@ namespace Tests
                         var context = listener.GetContext();
                         byte[] picture = body;
                         context.Response.ContentType = "image/jpeg";
+                        context.Response.ContentLength64 = picture.Length;
                         context.Response.OutputStream.Write(picture, 0, picture.Length);
                         context.Response.Close();
                     }
@@ -126,10 +127,13 @@ namespace Tests
                 server.Serve(Picture(200, 150, Color.White, new Rectangle(50, 50, 20, 20)), ImageFormat.Jpeg);
                 var stream = new JPEGStream();
                 var images = new BlockingCollection<Bitmap>();
-                stream.OnImageReady += image => images.Add(image);
+                // Copied at once, as Camera does: the response behind the image is closed after.
+                stream.OnImageReady += image => images.Add(new Bitmap(image));
 
                 stream.Start(server.Url, 10);
-                Assert.True(images.TryTake(out Bitmap frame, 5000));
+                Bitmap frame = null;
+                for (int i = 0; i < 5; i++)
+                    Assert.True(images.TryTake(out frame, 5000));
                 Assert.Equal(new Size(200, 150), frame.Size);
                 Assert.True(frame.GetPixel(60, 60).R > 200 && frame.GetPixel(60, 60).G < 60);
 

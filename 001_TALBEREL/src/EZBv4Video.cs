@@ -49,7 +49,7 @@ namespace TALBEREL
             this.address = address;
             this.fps = fps;
             videoThread = new Thread(new ThreadStart(VideoLoop));
-            videoThread.Name = "EZ-B v4 Video";
+            videoThread.Name = "v4 camera video";
             videoThread.Start();
         }
 
@@ -66,7 +66,7 @@ namespace TALBEREL
             try
             {
                 ReadStream();
-                talberel.Log(false, "EZ-B v4 camera stream from {0} ended", address);
+                talberel.Log(false, "v4 camera stream from {0} ended", address);
             }
             catch (ThreadAbortException)
             {
@@ -74,7 +74,7 @@ namespace TALBEREL
             }
             catch (Exception ex)
             {
-                talberel.Log(false, "EZ-B v4 camera stream from {0} failed: {1}", address, ex.Message);
+                talberel.Log(false, "v4 camera stream from {0} failed: {1}", address, ex.Message);
             }
 
             if (videoThread != Thread.CurrentThread)

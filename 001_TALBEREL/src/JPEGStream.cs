@@ -80,8 +80,8 @@ namespace TALBEREL
                 {
                     // Each frame is a separate HTTP request that returns one still image.
                     var request = (HttpWebRequest)WebRequest.Create(URL);
-                    var response = request.GetResponse();
-                    if (OnImageReady != null) OnImageReady(new Bitmap(response.GetResponseStream()));
+                    using (var response = request.GetResponse())
+                        if (OnImageReady != null) OnImageReady(new Bitmap(response.GetResponseStream()));
                 }
                 catch (ThreadAbortException)
                 {
