@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -131,6 +132,8 @@ namespace Tests
                 stream.OnImageReady += image => images.Add(new Bitmap(image));
 
                 stream.Start(server.Url, 10);
+                // The stream's thread does not keep the program alive once it ends.
+                Assert.True(((Thread)typeof(JPEGStream).GetField("JPEGThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(stream)).IsBackground);
                 Bitmap frame = null;
                 for (int i = 0; i < 5; i++)
                     Assert.True(images.TryTake(out frame, 5000));

@@ -3,7 +3,11 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using TALBEREL;
 using Talberel = TALBEREL.TALBEREL;
@@ -100,6 +104,22 @@ namespace Tests
             finally { Console.SetOut(console); }
             Assert.False(bot.IsConnected);
             Assert.Contains("connection attempt failed", log.ToString());
+        }
+
+        [Fact]
+        public void AHandshakeClosedEarlyLeavesItDisconnected()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var bot = talberel.BrookstoneRover;
+            bot.Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var connect = Task.Run(() => bot.Connect());
+            byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 404 Not Found\r\n\r\n");
+            using (var client = listener.AcceptTcpClient())
+                client.GetStream().Write(reply, 0, reply.Length);
+            listener.Stop();
+            Assert.True(connect.Wait(5000));
+            Assert.False(bot.IsConnected);
         }
 
         [Fact]

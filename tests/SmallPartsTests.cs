@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 using TALBEREL;
 using BANANAANANA;
@@ -14,11 +15,13 @@ namespace Tests
             for (int i = 0; i < 50; i++)
             {
                 int next = random.GetRandomUniqueNumber(0, 10);
-                Assert.InRange(next, 0, 9);
+                Assert.InRange(next, 0, 10);
                 Assert.NotEqual(last, next);
                 last = next;
             }
             Assert.Equal(5, random.GetRandomUniqueNumber(5, 5));
+            // The highest value is one to choose from, so two adjacent values take turns.
+            Assert.Contains(4, Enumerable.Range(0, 10).Select(i => random.GetRandomUniqueNumber(3, 4)));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Threading;
@@ -17,6 +18,8 @@ namespace Tests
         private VideoPlayer player;
         private readonly BlockingCollection<string> events = new BlockingCollection<string>();
         private int frames;
+        private readonly Stopwatch clock = new Stopwatch();
+        private long playTime;
 
         public VideoPlayerTests()
         {
@@ -46,8 +49,13 @@ namespace Tests
             player.OnPlayingFrame += n =>
             {
                 frames = n;
+                if (n == 1)
+                    clock.Restart();
                 if (n == Colors.Length)
+                {
+                    playTime = clock.ElapsedMilliseconds;
                     events.Add("last frame");
+                }
             };
             player.OnCompleted += () => events.Add("completed " + frames);
             player.OnError += message => events.Add("error " + message);
@@ -85,6 +93,13 @@ namespace Tests
                     Color shown = screen.GetPixel(32, 24);
                     Assert.True(shown.R > 200 && shown.G < 60 && shown.B > 200, "the last frame, magenta, is on the control: " + shown);
                 }
+
+                // At 50 frames a second, the five frames after the first take 100 ms.
+                player.PlayFile(file, 50);
+                Next();
+                Assert.Equal("last frame", Next());
+                Assert.InRange(playTime, 90, 5000);
+                Assert.Equal("completed 6", Next());
             });
         }
 

@@ -249,6 +249,8 @@ namespace TALBEREL
                 var actionfs = new AutoPositionActionFrame[]{ 
                     new AutoPositionActionFrame(frameGUID, delay, steps, servoSpeed),
                 };
+                // A single frame moves once, even after a repeating action.
+                this._actionRepeat = false;
                 MovementThread(actionfs);
             }
         }

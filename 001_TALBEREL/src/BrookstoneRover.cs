@@ -88,8 +88,9 @@ namespace TALBEREL
 
             byte[] buffer = new byte[bufferSize];
             
-            // The loop ends only on cancellation. Timeouts and read errors are swallowed, and the
-            // 500 ms receive timeout keeps CancellationPending checked at least that often.
+            // The loop ends on cancellation or when the rover closes the link. Timeouts and read
+            // errors are swallowed, and the 500 ms receive timeout keeps CancellationPending
+            // checked at least that often.
             while (true)
             {
                 if (backgroundWorker1.CancellationPending)
@@ -99,7 +100,9 @@ namespace TALBEREL
                 {
                     int newSize = tcpVideoClient.GetStream().Read(buffer, 0, bufferSize);
                     
-                    // A zero-byte read adds nothing; the loop simply spins again.
+                    // A zero-byte read means the rover closed the video link.
+                    if (newSize == 0)
+                        break;
                     jpgCaptureBuffer.AddRange(buffer.Take(newSize));
                     ReadJPG();
                 }
@@ -125,9 +128,9 @@ namespace TALBEREL
                 {
                     int arrayPosition = 0;
 
-                    // The inner loop can read up to patternLength-1 bytes past the array end near
-                    // the tail, because it does not check remaining length before comparing.
-                    for (byte* arrayPtrT = arrayPtr; arrayPtrT < arrayPtr + arrayToSearchThrough.Length; arrayPtrT++)
+                    // Only positions where the whole pattern fits are compared, so the inner loop
+                    // never reads past the array end.
+                    for (byte* arrayPtrT = arrayPtr; arrayPtrT + patternToFind.Length <= arrayPtr + arrayToSearchThrough.Length; arrayPtrT++)
                     {
                         bool hitFlag = true;
 
@@ -159,8 +162,8 @@ namespace TALBEREL
         readonly System.Drawing.ImageConverter bitmapConverter = new ImageConverter();
         /// <summary>
         /// Two-stage scan: first drop everything before the start-of-image marker, then wait for
-        /// the device's frame separator. Only one frame is taken per call, and any bytes after the
-        /// separator are discarded along with it.
+        /// the device's frame separator. Only one frame is taken per call, and the bytes after the
+        /// separator stay for the next one.
         /// </summary>
         private void ReadJPG()
         {
@@ -197,9 +200,9 @@ namespace TALBEREL
             }
             //Clear JPG stuff now
             startedJPGCapture = false;
-            // The whole buffer is cleared even if decoding failed, so a bad frame never blocks the
-            // next one.
-            jpgCaptureBuffer.Clear();
+            // The frame and its separator are removed even if decoding failed, so a bad frame never
+            // blocks the next one.
+            jpgCaptureBuffer.RemoveRange(0, footerPos + JPG_FOOTER.Length);
         }
 
         public void StartVideo()
@@ -273,13 +276,17 @@ namespace TALBEREL
                 sb.AppendLine();
                 var toSend = System.Text.Encoding.ASCII.GetBytes(sb.ToString());
                 tcpClient.GetStream().Write(toSend, 0, toSend.Length);
-                // This loop blocks until the reply text contains statusCode=100. A receive timeout
-                // throws into the catch below, which disconnects.
+                // This loop blocks until the reply text read so far contains statusCode=100. A
+                // receive timeout or a closed link throws into the catch below, which disconnects.
+                string reply = string.Empty;
                 do
                 {
                     buffer = new byte[2048];
-                    tcpClient.GetStream().Read(buffer, 0, 2048);
-                } while (!System.Text.Encoding.ASCII.GetString(buffer).Contains("statusCode=100"));
+                    int read = tcpClient.GetStream().Read(buffer, 0, 2048);
+                    if (read == 0)
+                        throw new Exception("Failure reading the begin.xml reply");
+                    reply += System.Text.Encoding.ASCII.GetString(buffer, 0, read);
+                } while (!reply.Contains("statusCode=100"));
 
                 //Close the connection.
                 tcpClient.Close();

@@ -106,7 +106,7 @@ namespace TALBEREL
         /// throws while no frame is held.
         /// </summary>
         public System.Drawing.Image GetCurrentImage { get { return currentFrame.ToManagedImage(); } }
-        public System.Drawing.Bitmap GetCurrentBitmap { get { return (System.Drawing.Bitmap)currentFrame.ToManagedImage().Clone(); } }
+        public System.Drawing.Bitmap GetCurrentBitmap { get { using (var image = currentFrame.ToManagedImage()) return (System.Drawing.Bitmap)image.Clone(); } }
 
         public System.Windows.Forms.Control SetPreviewControl { set { procPreview = value; } }
 
@@ -451,8 +451,9 @@ namespace TALBEREL
             {
                 Graphics gfx = Graphics.FromImage(bmp);
                 gfx.Clear(AVIIntroBGColor);
-                gfx.DrawString(AVIIntroText, textFont, new SolidBrush(AVIIntroFGColor), textLeft, textTop);
-                gfx.DrawString(style, timeFont, new SolidBrush(Color.Black), 5, 5);
+                using (Brush textBrush = new SolidBrush(AVIIntroFGColor))
+                    gfx.DrawString(AVIIntroText, textFont, textBrush, textLeft, textTop);
+                gfx.DrawString(style, timeFont, Brushes.Black, 5, 5);
                 gfx.Dispose();
 
                 AVIWriter.WriteVideoFrame(bmp);
@@ -469,13 +470,19 @@ namespace TALBEREL
                 Color fade = Color.FromArgb(a, AVIIntroBGColor);
                 Color nfade = Color.FromArgb(a, AVIIntroFGColor);
                 Color fade2 = Color.FromArgb(a, 0, 0, 0);
-                gfx.Clear(nfade);
-                gfx.DrawString(AVIIntroText, textFont, new SolidBrush(fade), textLeft, textTop);
-                gfx.DrawString(style, timeFont, new SolidBrush(fade2), 5, 5);
+                gfx.Clear(fade);
+                using (Brush textBrush = new SolidBrush(nfade))
+                    gfx.DrawString(AVIIntroText, textFont, textBrush, textLeft, textTop);
+                using (Brush timeBrush = new SolidBrush(fade2))
+                    gfx.DrawString(style, timeFont, timeBrush, 5, 5);
                 gfx.Dispose();
 
                 AVIWriter.WriteVideoFrame(bmp);
             }
+
+            bmp.Dispose();
+            textFont.Dispose();
+            timeFont.Dispose();
         }
 
         /// <summary>
@@ -684,8 +691,9 @@ namespace TALBEREL
                 // Draws directly on the control surface with CreateGraphics, so nothing is kept,
                 // and the next paint of the control clears it.
                 using (Graphics graphics = procPreview.CreateGraphics())
+                using (Bitmap preview = currentFrameRGB24_Clone.ToManagedImage())
                 {
-                    graphics.DrawImage(currentFrameRGB24_Clone.ToManagedImage(), 0, 0, procPreview.Width, procPreview.Height);
+                    graphics.DrawImage(preview, 0, 0, procPreview.Width, procPreview.Height);
                 }
             }
             catch (Exception ex)

@@ -50,6 +50,7 @@ namespace TALBEREL
             this.fps = fps;
             videoThread = new Thread(new ThreadStart(VideoLoop));
             videoThread.Name = "v4 camera video";
+            videoThread.IsBackground = true;
             videoThread.Start();
         }
 

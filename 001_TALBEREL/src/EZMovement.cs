@@ -160,6 +160,8 @@ namespace TALBEREL
     {
       if (disposing && components != null)
         components.Dispose();
+      if (disposing)
+        t.Dispose();
 
       base.Dispose(disposing);
     }

@@ -112,6 +112,7 @@ namespace TALBEREL
             this.fps = fps;
             JPEGThread = new Thread(new ThreadStart(JPEGLoop));
             JPEGThread.Name = "JPEG Stream ";
+            JPEGThread.IsBackground = true;
             JPEGThread.Start();
             // Raised once the thread has started, not after the first image arrives.
             if (OnStart != null) OnStart();
@@ -123,6 +124,7 @@ namespace TALBEREL
             this.fps = fps;
             JPEGThread = new Thread(new ThreadStart(JPEGLoop));
             JPEGThread.Name = "JPEG Stream ";
+            JPEGThread.IsBackground = true;
             JPEGThread.Start();
             if (OnStart != null) OnStart();
         }

@@ -114,8 +114,8 @@ namespace TALBEREL
 
         public void PlayNote(Digital.DigitalPortEnum port, OscillatorEnum oscillator, int frequency, int volume)
         {
-            // The oscillator index is added as a raw byte, not as an ASCII digit: Osc1 gives 1 and
-            // 11, Osc5 gives 5 and 15.
+            // The register numbers go out as decimal text, like the other frames: Osc1 gives "1"
+            // and "11", Osc5 gives "5" and "15".
             byte commandOne = (byte)(1 + (byte)oscillator);
             byte commandTwo = (byte)(11 + (byte)oscillator);
 
@@ -123,11 +123,11 @@ namespace TALBEREL
 
             toSend.Add(92); //  \
             toSend.Add(48); //  0
-            toSend.Add(commandOne);
+            toSend.AddRange(Encoding.ASCII.GetBytes(commandOne.ToString()));
             toSend.Add(74); //  J
             toSend.AddRange(Encoding.ASCII.GetBytes(frequency.ToString()));
             toSend.Add(78); // N
-            toSend.Add(commandTwo);
+            toSend.AddRange(Encoding.ASCII.GetBytes(commandTwo.ToString()));
             toSend.Add(74); // J
             toSend.AddRange(Encoding.ASCII.GetBytes(volume.ToString()));
             toSend.Add(78);

@@ -478,11 +478,11 @@ namespace TALBEREL
 		/// <returns>An integer that represents the new random number between lowestVal and highestVal.</returns>
 		public int GetRandomNumber(int lowestVal, int highestVal)
 		{
-			// System.Random.Next treats highestVal as exclusive, so results run from lowestVal to
-			// highestVal - 1. For example, (1, 5) yields 1 to 4. If lowestVal is greater than
-			// highestVal, Next throws ArgumentOutOfRangeException, and that also applies through
-			// GetRandomUniqueNumber.
-			return this.rand.Next(lowestVal, highestVal);
+			// System.Random.Next treats its upper bound as exclusive, so highestVal + 1 is passed and
+			// results run from lowestVal to highestVal. For example, (1, 5) yields 1 to 5. If
+			// lowestVal is greater than highestVal, Next throws ArgumentOutOfRangeException, and that
+			// also applies through GetRandomUniqueNumber.
+			return this.rand.Next(lowestVal, highestVal + 1);
 		}
 
 		/// <summary>

@@ -165,11 +165,11 @@ namespace TALBEREL
                         }
 
                     if (c == 10) //accept any line that end with \n
+                    {
                         if (OnCommandReceived != null)
-                        {
                             this.OnCommandReceived(line.ToString(), clientStream, args.Id);
-                            line.Length = 0;
-                        }
+                        line.Length = 0;
+                    }
                 }
                 catch
                 {
@@ -209,6 +209,7 @@ namespace TALBEREL
                 }
                 catch
                 {
+                    t_client.Close();
                     return;
                 }
             }
@@ -328,7 +329,7 @@ namespace TALBEREL
 
                         _talberel.Uart.SendSerial((Digital.DigitalPortEnum)last_a, (Uart.BAUD_RATE_ENUM)last_b, data.ToArray());
                     }
-                    else if ((last_command >= 210) && (last_command < 229)) //Get HC-SR04 Value
+                    else if ((last_command >= 210) && (last_command <= 229)) //Get HC-SR04 Value
                     {
                         last_a = last_command - 210;
                         last_b = clientStream.ReadByte();

@@ -83,11 +83,11 @@ namespace TALBEREL
                         if (!video.IsOpen)
                             throw new Exception("File could not be opened");
 
-                        if (this.OnBeginPlaying != null)
-                            this.OnBeginPlaying(video.CodecName, _requestedFrameRate, video.Height, video.Width);
-
                         if (this._requestedFrameRate == -1)
                             this._requestedFrameRate = video.FrameRate;
+
+                        if (this.OnBeginPlaying != null)
+                            this.OnBeginPlaying(video.CodecName, _requestedFrameRate, video.Height, video.Width);
 
                         int delay = 1000 / this._requestedFrameRate;
 
@@ -112,7 +112,7 @@ namespace TALBEREL
 
                                     b.Dispose();
 
-                                    if (delay > 30)
+                                    if (delay > 0)
                                         System.Threading.Thread.Sleep(delay);
                                 }
                             }
@@ -131,6 +131,8 @@ namespace TALBEREL
                     {
                         if (this.OnError != null)
                             this.OnError(EX.ToString());
+                        // A failed file is not retried by repeat.
+                        this._mediaState = MediaStateEnum.Stopped;
                     }
                     finally
                     {

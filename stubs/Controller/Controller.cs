@@ -194,7 +194,7 @@ namespace Controller
                     byte[] data = Bytes(s, Next(s));
                     Say("serial D{0} {1} baud {2}", c - 190, a < BaudRates.Length ? BaudRates[a] : a, BitConverter.ToString(data));
                 }
-                else if (c >= 210 && c <= 228)
+                else if (c >= 210 && c <= 229)
                 {
                     Say("HC-SR04 D{0} echo D{1} read {2}", c - 210, Next(s), distance);
                     return new[] { distance };

@@ -37,7 +37,8 @@ namespace TALBEREL.CameraDetection
                 gUnManagedImage.Dispose();
             // Every detection call clones this blank mask, so it has to exist before the first
             // detection and match the frame size.
-            gUnManagedImage = UnmanagedImage.FromManagedImage(new System.Drawing.Bitmap(gCamera.CaptureWidth, gCamera.CaptureHeight, gCamera.GetPixelFormat));
+            using (var blank = new System.Drawing.Bitmap(gCamera.CaptureWidth, gCamera.CaptureHeight, gCamera.GetPixelFormat))
+                gUnManagedImage = UnmanagedImage.FromManagedImage(blank);
         }
         #endregion
 

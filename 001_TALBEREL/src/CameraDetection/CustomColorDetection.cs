@@ -36,7 +36,8 @@ namespace TALBEREL.CameraDetection
         {
             if (gUnManagedImage != null)
                 gUnManagedImage.Dispose();
-            gUnManagedImage = UnmanagedImage.FromManagedImage(new System.Drawing.Bitmap(gCamera.CaptureWidth, gCamera.CaptureHeight, gCamera.GetPixelFormat));
+            using (var blank = new System.Drawing.Bitmap(gCamera.CaptureWidth, gCamera.CaptureHeight, gCamera.GetPixelFormat))
+                gUnManagedImage = UnmanagedImage.FromManagedImage(blank);
         }
         #endregion
 

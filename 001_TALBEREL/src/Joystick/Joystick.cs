@@ -61,28 +61,23 @@ namespace TALBEREL.Joystick
         /// </summary>
         public Joystick(JoystickDevice joystickDevice, TALBEREL talberel)
         {
-            // Any failure here, including an unknown device ID, is swallowed. JoyDevice can then
-            // stay null, and later calls that use it will throw.
-            try
+            // Any failure here, including an unknown device ID, is thrown to the caller.
+            this._talberel = talberel;
+            DeviceInfo info = new DeviceInfo();
+            // A non-zero result means the driver could not describe this device ID.
+            int result = Unsafe.joyGetDevCaps(joystickDevice.ID, info, Marshal.SizeOf(info));
+            if (result != 0)
             {
-                this._talberel = talberel;
-                DeviceInfo info = new DeviceInfo();
-                // A non-zero result means the driver could not describe this device ID.
-                int result = Unsafe.joyGetDevCaps(joystickDevice.ID, info, Marshal.SizeOf(info));
-                if (result != 0)
-                {
-                    throw new Exception(TALBEREL.JoystickRes.JoystickError);
-                }
-                JoyDevice = new JoystickDevice(joystickDevice.ID, info);
-                // Primes BeforeState. The clone that follows makes both states equal, so the first
-                // comparison reports no change.
-                RefreshState();
-                AfterState = (JoystickState)BeforeState.Clone();
-                tmrEventWatcher.Elapsed += new ElapsedEventHandler(tmrGameMouseControl_Elapsed);
-                // The default poll period is 100 ms.
-                tmrEventWatcher.Interval = 100;
+                throw new Exception(TALBEREL.JoystickRes.JoystickError);
             }
-            catch { }
+            JoyDevice = new JoystickDevice(joystickDevice.ID, info);
+            // Primes BeforeState. The clone that follows makes both states equal, so the first
+            // comparison reports no change.
+            RefreshState();
+            AfterState = (JoystickState)BeforeState.Clone();
+            tmrEventWatcher.Elapsed += new ElapsedEventHandler(tmrGameMouseControl_Elapsed);
+            // The default poll period is 100 ms.
+            tmrEventWatcher.Interval = 100;
         }
         /// <summary>
         /// Returns the JoystickDevice object for the current selected joystick.
@@ -178,10 +173,11 @@ namespace TALBEREL.Joystick
         /// </summary>
         public void Dispose()
         {
-            // Stopping first keeps a pending tick from restarting the timer after it is disposed.
+            // Clearing the flag first keeps a tick in progress from restarting the timer after it
+            // is disposed.
+            IsEventRunning = false;
             tmrEventWatcher.Stop();
             tmrEventWatcher.Dispose();
-            IsEventRunning = false;
         }
 
         void tmrGameMouseControl_Elapsed(object sender, ElapsedEventArgs e)
@@ -193,7 +189,8 @@ namespace TALBEREL.Joystick
             {
                 // With no subscriber the state is not refreshed. The finally block still restarts
                 // the timer.
-                if (this.OnControllerAction == null) return;
+                var handler = this.OnControllerAction;
+                if (handler == null) return;
                 bool isFound = false;
 
                 RefreshState();
@@ -216,7 +213,7 @@ namespace TALBEREL.Joystick
 
                 // The handler runs inside the try. An exception it throws is logged and stops the
                 // watcher.
-                if (isFound) this.OnControllerAction();
+                if (isFound) handler();
             }
             catch(Exception er)
             {
